@@ -821,7 +821,7 @@ namespace TcgLauncher
                 using (var alt = Process.GetProcessById(altePid)) alt.WaitForExit(30000);
             }
             catch (ArgumentException) { }
-            string eigene = Process.GetCurrentProcess().MainModule.FileName;
+            string eigene = Assembly.GetEntryAssembly().Location;
             // The old exe may stay locked for a moment after exit. This tries up to 21 times, 500
             // ms apart, about 10 s in all.
             for (int versuch = 0;; versuch++)
