@@ -55,6 +55,34 @@ namespace TcgLauncher.Tests
         }
 
         [Fact]
+        public void Abbrechen_behaelt_den_Teil_und_der_naechste_Versuch_setzt_fort()
+        {
+            u.Veroeffentlichen("game", "stable", "0.1.0");
+            Aktualisierer akt = Umgebung.Installiert(wurzel, Komponente.SPIEL);
+            // A release large enough to be cancelled midway.
+            string gross = Path.Combine(wurzel, "gross");
+            Directory.CreateDirectory(gross);
+            File.Copy(akt.ExeVon(Komponente.SPIEL), Path.Combine(gross, "TCG-CArd.exe"));
+            Umgebung.Ausfuehren("bash", "-c \"cd '" + gross + "' && head -c 150M /dev/urandom > daten.bin && python3 -m zipfile -c '"
+                                + Path.Combine(u.Releases, "game", "stable", "game-0.2.0.zip") + "' TCG-CArd.exe daten.bin\"");
+            akt.Stand.AutoUpdate = false;
+            using (Fenster f = Umgebung.Oeffnen(akt))
+            {
+                Assert.Equal("aktualisieren", f.zustand);
+                Umgebung.Klicken(f.primaer);
+                Assert.True(Umgebung.Warten(() => Directory.GetFiles(akt.Downloads).Any(d => new FileInfo(d).Length > 0)));
+                Umgebung.Klicken(f.abbrechen);
+                Assert.True(Umgebung.Warten(() => !f.beschaeftigt && f.spielStatus.Text == "Abgebrochen."));
+                Assert.Equal("0.1.0", akt.Inst(Komponente.SPIEL).Version);
+                Assert.True(Umgebung.Warten(() => f.primaer.Enabled));
+                Umgebung.Klicken(f.primaer);
+                Assert.True(Umgebung.Warten(() => f.zustand == "aktuell" && !f.beschaeftigt));
+            }
+            Assert.Contains("Bytes (HTTP 206)", File.ReadAllText(akt.ProtokollDatei));
+            Assert.Equal("0.2.0", akt.Inst(Komponente.SPIEL).Version);
+        }
+
+        [Fact]
         public void Spielen_startet_das_Spiel_mit_Parametern_und_schliesst()
         {
             u.Veroeffentlichen("game", "stable", "0.1.0");
