@@ -191,6 +191,8 @@ namespace TcgLauncher
                     string daten; using (var lesen = new StreamReader(antwort.GetResponseStream(), Encoding.UTF8)) daten = lesen.ReadToEnd();
                     if (daten.Contains("no_release") || daten.Contains("not_found")) return null;
                 }
+                // Closing the error response releases its connection for the next request.
+                e.Response?.Close();
                 throw new Exception("Server nicht erreichbar: " + e.Message);
             }
             Release r = Lesen(json);
@@ -428,6 +430,8 @@ namespace TcgLauncher
                 {
                     // Only network and file errors are retried, at most VERSUCHE (6) attempts in
                     // all. Cancellation is rethrown unchanged so the caller can tell it apart.
+                    // An error response is closed so its connection is free for the next attempt.
+                    (e as WebException)?.Response?.Close();
                     if (!(e is WebException || e is IOException) || versuch >= VERSUCHE)
                         throw new Exception("Download abgebrochen: " + e.Message);
                     Protokoll("Download unterbrochen (" + e.Message + "), Versuch " + (versuch + 1));

@@ -126,6 +126,7 @@ namespace TcgLauncher
                 g.InterpolationMode = InterpolationMode.HighQualityBicubic;
                 g.DrawImage(bild, ziel, quelle, GraphicsUnit.Pixel);
                 g.Clip = alt;
+                alt.Dispose();
                 // Drawn after the clip is restored so the outline stroke is not cut in half.
                 using (Pen rand = new Pen(Color.FromArgb(90, Fenster.LINIE))) g.DrawPath(rand, pfad);
             }
