@@ -38,10 +38,10 @@ namespace TcgLauncher
         [STAThread]
         private static int Main(string[] args)
         {
-            // The cast value is not a named member on every runtime; if the runtime rejects it
-            // with NotSupportedException, only TLS 1.2 is set. This must run before any manifest
-            // or download request is made.
-            try { System.Net.ServicePointManager.SecurityProtocol = (System.Net.SecurityProtocolType)15360;
+            // Not every runtime supports TLS 1.3; if the runtime rejects it with
+            // NotSupportedException, only TLS 1.2 is set. This must run before any manifest or
+            // download request is made.
+            try { System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12 | System.Net.SecurityProtocolType.Tls13;
             } catch (NotSupportedException) { System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; }
 
             Dictionary<string, string> opt = Lesen(args);
@@ -196,9 +196,7 @@ namespace TcgLauncher
                         akt.Installiert(k) ? akt.Wirksam(k).Version : "-", neu == null ? "-" : neu.Version, akt.BrauchtUpdate(k, neu) ? "ja" : "nein");
                 }
                 Release l = akt.Holen("launcher", kanal);
-                // This literal must match the assembly file version, because the self-test
-                // requires the file version to start with "0.4.1".
-                Console.WriteLine("Launcher:    0.4.1, Server: " + (l == null ? "-" : l.Version));
+                Console.WriteLine("Launcher:    " + Aktualisierer.LAUNCHER_VERSION + ", Server: " + (l == null ? "-" : l.Version));
                 Release n = akt.Holen("news", kanal);
                 Console.WriteLine("Neuigkeiten: " + (n == null ? "keine" : n.Version));
                 return 0;
@@ -333,7 +331,7 @@ namespace TcgLauncher
                 Pruefe(Aktualisierer.VergleicheVersion("0.10.0", "0.9.2") > 0, "0.10.0 ist neuer als 0.9.2");
                 Pruefe(Aktualisierer.VergleicheVersion("0.1.0", "0.1.0") == 0, "gleich ist gleich");
                 Pruefe(Aktualisierer.VergleicheVersion("1.0", "1.0.1") < 0, "1.0 ist älter als 1.0.1");
-                Pruefe(FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion.StartsWith("0.4.1"), "die Exe traegt ihre Version");
+                Pruefe(FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion.StartsWith(Aktualisierer.LAUNCHER_VERSION), "die Exe traegt ihre Version");
 
                 Console.WriteLine("--- Stand ---");
                 string wurzel = Path.Combine(ordner, "wurzel");
