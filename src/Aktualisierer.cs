@@ -104,8 +104,8 @@ namespace TcgLauncher
             if (string.Equals(Path.GetFullPath(alt).TrimEnd('\\'), neu.TrimEnd('\\'),
                               StringComparison.OrdinalIgnoreCase))
                 return;
-            string wacht = OrdnerPruefen(neu);
-            if (wacht.Length > 0) throw new IOException(wacht);
+            string grund = OrdnerPruefen(neu);
+            if (grund.Length > 0) throw new IOException(grund);
             var zuZiehen = new List<string>();
             foreach (string f in new[] { Komponente.SPIEL.Ordner, Komponente.SERVER.Ordner, "downloads" })
             {
@@ -632,15 +632,15 @@ namespace TcgLauncher
             // Double quotes would end the quoted name argument, so they become single quotes.
             string name = (Stand.ServerName ?? "").Replace("\"", "'").Trim();
             if (name.Length == 0) name = "Mein Laden";
-            string who = string.Format(CultureInfo.InvariantCulture, "-- --port {0} --laden {1} --name \"{2}\"",
+            string argumente = string.Format(CultureInfo.InvariantCulture, "-- --port {0} --laden {1} --name \"{2}\"",
                                        Stand.ServerPort, Stand.ServerPlatz, name);
             ProcessStartInfo psi;
             if (Stand.ServerImLauncher)
             {
-                psi = new ProcessStartInfo(exe, "--headless " + who);
+                psi = new ProcessStartInfo(exe, "--headless " + argumente);
                 psi.UseShellExecute = false; psi.CreateNoWindow = true; psi.WindowStyle = ProcessWindowStyle.Hidden;
             }
-            else { psi = new ProcessStartInfo(exe, who); psi.UseShellExecute = false; }
+            else { psi = new ProcessStartInfo(exe, argumente); psi.UseShellExecute = false; }
             psi.WorkingDirectory = Path.GetDirectoryName(exe);
             Protokoll("Start Server: " + psi.FileName + " " + psi.Arguments);
             return Process.Start(psi);

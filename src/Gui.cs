@@ -339,8 +339,8 @@ namespace TcgLauncher {
             if (Nav) {
                 if (Aktiv) using (SolidBrush strich = new SolidBrush(Fenster.AKZENT))
                     g.FillRectangle(strich, 0, Height * 0.2f, Fenster.S(4), Height * 0.6f);
-                Rectangle text2 = new Rectangle(Fenster.S(18), 0, Width - Fenster.S(18), Height);
-                TextRenderer.DrawText(g, Text, Font, text2, text, TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
+                Rectangle feld = new Rectangle(Fenster.S(18), 0, Width - Fenster.S(18), Height);
+                TextRenderer.DrawText(g, Text, Font, feld, text, TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
             } else if (!string.IsNullOrEmpty(Unter)) {
                 // The title sits at the bottom of the upper 62 percent and the subtitle starts at
                 // 60 percent, so the two lines sit close together.

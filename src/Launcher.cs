@@ -213,9 +213,9 @@ namespace TcgLauncher
                 g.FillPath(fuellung, pfad);
                 g.DrawPath(linie, pfad);
             }
-            int rand2 = Fenster.S(14);
-            if (bild != null) Neuigkeiten.BildZeichnen(g, bild, new RectangleF(rand2, rand2, bildBreite, bildHoehe), Fenster.S(9));
-            float y = rand2;
+            int abstand = Fenster.S(14);
+            if (bild != null) Neuigkeiten.BildZeichnen(g, bild, new RectangleF(abstand, abstand, bildBreite, bildHoehe), Fenster.S(9));
+            float y = abstand;
             if (!string.IsNullOrEmpty(feature.Kategorie)) y += Neuigkeiten.Pille(g, feature.Kategorie, textX, y, pille) + Fenster.S(8);
             if (!string.IsNullOrEmpty(feature.Titel)) y += Schreiben(g, feature.Titel, titel, Color.White, textX, y, textBreite) + Fenster.S(6);
             foreach (string a in feature.Absaetze) y += Schreiben(g, a, text, Fenster.TEXT, textX, y, textBreite) + Fenster.S(4);

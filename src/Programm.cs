@@ -144,7 +144,7 @@ namespace TcgLauncher
             bool neu;
             // If another process already holds this name, neu is false. The mutex is held until
             // Application.Run returns.
-            using (Mutex wen = new Mutex(true, "TCG-CArd-Launcher", out neu))
+            using (Mutex sperre = new Mutex(true, "TCG-CArd-Launcher", out neu))
             {
                 if (!neu)
                 {
@@ -290,18 +290,18 @@ namespace TcgLauncher
                 // having written there.
                 foreach (string name in boese)
                 {
-                    string zip0 = Path.Combine(ordner, "boese.zip");
+                    string boesesPaket = Path.Combine(ordner, "boese.zip");
                     // ZipArchiveMode.Create fails on an existing file, so the archive from the
                     // previous name is removed first.
-                    File.Delete(zip0);
-                    using (var zip = System.IO.Compression.ZipFile.Open(zip0, System.IO.Compression.ZipArchiveMode.Create))
+                    File.Delete(boesesPaket);
+                    using (var zip = System.IO.Compression.ZipFile.Open(boesesPaket, System.IO.Compression.ZipArchiveMode.Create))
                     {
                         Schreiben(zip, "TCG-CArd.exe", "MZ");
                         Schreiben(zip, name, "raus");
                     }
                     string ziel2 = Path.Combine(ordner, "ziel2");
                     bool abgelehnt = false;
-                    try { Aktualisierer.SicherEntpacken(zip0, ziel2); }
+                    try { Aktualisierer.SicherEntpacken(boesesPaket, ziel2); }
                     catch (InvalidDataException) { abgelehnt = true; }
                     // A bad name must make the whole archive fail. Nothing may land outside the
                     // target, and not even the harmless exe entry may be written to it. So every
