@@ -177,7 +177,7 @@ namespace TcgLauncher
             string json;
             try
             {
-                using (var antwort = (HttpWebResponse)anfrage.GetResponse())
+                using (var antwort = anfrage.GetResponse())
                 using (var strom = new StreamReader(antwort.GetResponseStream(), Encoding.UTF8))
                     json = strom.ReadToEnd();
             }
@@ -470,7 +470,7 @@ namespace TcgLauncher
                     var uhr = Stopwatch.StartNew();
                     // Speed counts only bytes received by this request. Example: resuming at 40 MB
                     // and reaching 50 MB after 2 s reports 5 MB/s.
-                    long startzeit = vorhanden, empfangen = vorhanden;
+                    long empfangen = vorhanden;
                     long letzteMeldung = 0;
                     int n;
                     while ((n = strom.Read(puffer, 0, puffer.Length)) > 0)
@@ -488,7 +488,7 @@ namespace TcgLauncher
                             double sekunden = Math.Max(0.001, uhr.Elapsed.TotalSeconds);
                             melden(new Fortschritt { Komponente = komponente, Schritt = "laden",
                                                      Fertig = empfangen, Gesamt = r.Groesse,
-                                                     BytesJeSekunde = (empfangen - startzeit) / sekunden });
+                                                     BytesJeSekunde = (empfangen - vorhanden) / sekunden });
                         }
                     }
                 }
@@ -626,8 +626,7 @@ namespace TcgLauncher
 
         public Process ServerStarten()
         {
-            Komponente k = Komponente.SERVER;
-            string exe = ExeVon(k);
+            string exe = ExeVon(Komponente.SERVER);
             if (exe == null) throw new FileNotFoundException("Der Server ist nicht installiert.");
             // Double quotes would end the quoted name argument, so they become single quotes.
             string name = (Stand.ServerName ?? "").Replace("\"", "'").Trim();
@@ -702,7 +701,7 @@ namespace TcgLauncher
             var anfrage = Anfrage(release.Url);
             anfrage.Timeout = 20000;
             byte[] bytes;
-            using (var antwort = (HttpWebResponse)anfrage.GetResponse())
+            using (var antwort = anfrage.GetResponse())
             using (var strom = antwort.GetResponseStream())
             using (var speicher = new MemoryStream())
             {
